@@ -142,7 +142,7 @@ public class TextCommandResult
     public EnumCommandStatus Status { get; init; }
     public string StatusMessage { get; init; }
 
-    public static TextCommandResult Success(string message = "") =>
+    public static TextCommandResult Success(string message) =>
         new() { Status = EnumCommandStatus.Success, StatusMessage = message };
 
     public static TextCommandResult Error(string message) =>
