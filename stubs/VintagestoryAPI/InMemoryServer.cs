@@ -42,7 +42,7 @@ public class InMemoryServer : ICoreServerAPI, IServerWorldAccessor, IBlockAccess
     private readonly List<ModSystem> mods = new();
     private long nextListenerId;
 
-    public long ElapsedMs { get; private set; }
+    private long elapsedMs;
     public double TotalDays { get; set; }
     public List<string> LogLines { get; } = new();
 
@@ -177,7 +177,7 @@ public class InMemoryServer : ICoreServerAPI, IServerWorldAccessor, IBlockAccess
     public long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval)
     {
         long id = nextListenerId++;
-        listeners[id] = new TickListener(onGameTick, millisecondInterval) { LastRunMs = ElapsedMs };
+        listeners[id] = new TickListener(onGameTick, millisecondInterval) { LastRunMs = elapsedMs };
         return id;
     }
 
@@ -187,12 +187,12 @@ public class InMemoryServer : ICoreServerAPI, IServerWorldAccessor, IBlockAccess
     // registration, with dt = the seconds since it last ran.
     public void RunFor(long milliseconds)
     {
-        long end = ElapsedMs + milliseconds;
+        long end = elapsedMs + milliseconds;
         while (listeners.Count > 0)
         {
             long next = listeners.Values.Min(l => l.LastRunMs + l.IntervalMs);
             if (next > end) break;
-            ElapsedMs = next;
+            elapsedMs = next;
             foreach (var (id, listener) in listeners.ToList())
             {
                 if (!listeners.ContainsKey(id) || listener.LastRunMs + listener.IntervalMs != next) continue;
@@ -201,7 +201,7 @@ public class InMemoryServer : ICoreServerAPI, IServerWorldAccessor, IBlockAccess
                 listener.Handler(dt);
             }
         }
-        ElapsedMs = end;
+        elapsedMs = end;
     }
 
     // ---- Save game and mod config ----
