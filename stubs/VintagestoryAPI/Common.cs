@@ -131,20 +131,12 @@ public class TextCommandCallingArgs
     public Caller Caller { get; init; }
 }
 
-public enum EnumCommandStatus
-{
-    Success,
-    Error
-}
-
+// The handler's answer; the stand-in server prints its message either way.
 public class TextCommandResult
 {
-    public EnumCommandStatus Status { get; init; }
     public string StatusMessage { get; init; }
 
-    public static TextCommandResult Success(string message) =>
-        new() { Status = EnumCommandStatus.Success, StatusMessage = message };
+    public static TextCommandResult Success(string message) => new() { StatusMessage = message };
 
-    public static TextCommandResult Error(string message) =>
-        new() { Status = EnumCommandStatus.Error, StatusMessage = message };
+    public static TextCommandResult Error(string message) => new() { StatusMessage = message };
 }

@@ -20,7 +20,7 @@ public class InMemoryServer : ICoreServerAPI, IServerWorldAccessor, IBlockAccess
     IServerEventAPI, IServerWorldManagerAPI, ISaveGame, IChatCommandApi, ILogger
 {
     // The block registry after air (id 0): block ids follow this order.
-    public static readonly string[] BlockCodes =
+    private static readonly string[] BlockCodes =
     {
         "game:soil-medium-normal", "game:soil-low-normal", "game:forestfloor-0",
         "game:packeddirt-trampledearth", "game:packeddirt", "game:drypackeddirt",
