@@ -57,12 +57,12 @@ public class DebugCommand
         sb.AppendLine($"Position: {under.X}, {under.Y}, {under.Z}");
         sb.AppendLine($"Block under foot: {blockCode}");
 
-        var exactMatch = FindMatchingTransition(block, path);
+        var transition = FindMatchingTransition(block, path);
         bool excluded = IsExcluded(path);
         bool onFarmland = IsFarmlandAt(under) || IsFarmlandAt(under.UpCopy(1));
 
-        var blockAbove = under.UpCopy(1);
-        var aboveBlock = sapi.World.BlockAccessor.GetBlock(blockAbove);
+        var abovePos = under.UpCopy(1);
+        var aboveBlock = sapi.World.BlockAccessor.GetBlock(abovePos);
         bool foliageBlocking = aboveBlock != null && aboveBlock.BlockId != 0
                                && foliage.IsProtected(aboveBlock);
 
@@ -79,19 +79,19 @@ public class DebugCommand
         {
             sb.AppendLine($"Blocked by protected plant ({aboveBlock.Code?.Path}) above. Paths won't form while it's there.");
         }
-        else if (exactMatch == null)
+        else if (transition == null)
         {
             sb.AppendLine("This block type doesn't form paths.");
         }
         else if (block?.Code != null)
         {
-            int idx = tracker.GetStageIndex(block.Code, exactMatch);
+            int idx = tracker.GetStageIndex(block.Code, transition);
             int nextIdx = idx < 0 ? 0 : idx + 1;
-            if (nextIdx < exactMatch.Stages.Length)
+            if (nextIdx < transition.Stages.Length)
             {
                 int target = nextIdx < config.StepsPerStage.Length ? config.StepsPerStage[nextIdx] : -1;
                 int curWear = tracker.GetWear(under);
-                string nextStage = exactMatch.Stages[nextIdx];
+                string nextStage = transition.Stages[nextIdx];
                 string targetStr = target >= 0 ? target.ToString() : "?";
                 sb.AppendLine($"Wearing — {curWear} of {targetStr} steps toward {nextStage}");
             }
@@ -108,10 +108,10 @@ public class DebugCommand
         else
         {
             string abovePath = aboveBlock.Code?.Path ?? "(none)";
-            string abovePlain = foliage.IsProtected(aboveBlock) ? "protected"
+            string aboveTag = foliage.IsProtected(aboveBlock) ? "protected"
                               : foliage.IsFoliage(aboveBlock) ? "will be cleared"
                               : "ignored";
-            sb.AppendLine($"Block above: {abovePath} ({abovePlain})");
+            sb.AppendLine($"Block above: {abovePath} ({aboveTag})");
         }
 
         return TextCommandResult.Success(sb.ToString());

@@ -93,8 +93,8 @@ namespace TrampledPaths {
                 dedupeSet.Add(key);
             }
             if (config.RespectLandClaims && player != null) {
-                var claim = sapi.World.Claims.TestAccess(player, onBlock, EnumBlockAccessFlags.BuildOrBreak);
-                if (claim != EnumWorldAccessResponse.Granted) return;
+                var access = sapi.World.Claims.TestAccess(player, onBlock, EnumBlockAccessFlags.BuildOrBreak);
+                if (access != EnumWorldAccessResponse.Granted) return;
             }
 
             if (IsFarmland(sapi.World.BlockAccessor.GetBlock(onBlock), sapi.World.BlockAccessor.GetBlockEntity(onBlock))) return;
