@@ -39,8 +39,7 @@ public class TrampledPathsModSystem : ModSystem
 
         new DebugCommand(api, tracker, config).Register();
 
-        var logger = api.Logger;
-        logger.Notification($"[TrampledPaths] Loaded. Tick: {config.TickIntervalMs}ms | " +
+        api.Logger.Notification($"[TrampledPaths] Loaded. Tick: {config.TickIntervalMs}ms | " +
             $"Recovery: {(config.RecoveryDays > 0f ? $"{config.RecoveryDays} days" : "disabled")} | " +
             $"Radius: {config.WearRadius} | " +
             $"Player wear stacking: {(config.WearStacksWithPlayers ? "on" : "off")}");

@@ -317,16 +317,16 @@ namespace TrampledPaths {
         }
 
         private static bool IsEncodable(BlockPos pos) {
-            return pos.X >= -500000 && pos.X <= COORD_MAX &&
-                   pos.Y >= -500000 && pos.Y <= COORD_MAX &&
-                   pos.Z >= -500000 && pos.Z <= COORD_MAX;
+            return pos.X >= -COORD_OFFSET && pos.X <= COORD_MAX &&
+                   pos.Y >= -COORD_OFFSET && pos.Y <= COORD_MAX &&
+                   pos.Z >= -COORD_OFFSET && pos.Z <= COORD_MAX;
         }
 
         private static long EncodePos(BlockPos pos) {
             // 20 bits per axis (offset-translated range: 0 to 1,048,575)
-            long x = (long)(pos.X + COORD_OFFSET) & 0xFFFFF;
-            long y = (long)(pos.Y + COORD_OFFSET) & 0xFFFFF;
-            long z = (long)(pos.Z + COORD_OFFSET) & 0xFFFFF;
+            long x = (pos.X + COORD_OFFSET) & 0xFFFFF;
+            long y = (pos.Y + COORD_OFFSET) & 0xFFFFF;
+            long z = (pos.Z + COORD_OFFSET) & 0xFFFFF;
             return (x << 40) | (y << 20) | z;
         }
 
